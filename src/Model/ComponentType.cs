@@ -1,0 +1,10 @@
+namespace WebInstaller.Model
+{
+    public enum ComponentType
+    {
+        APP,
+        PRINTER,
+        SCANNER,
+        UTIL
+    }
+}

@@ -1,0 +1,4 @@
+using Xunit;
+
+// One messenger and one settings object serve every test.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
