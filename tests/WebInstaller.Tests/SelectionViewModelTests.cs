@@ -1,0 +1,150 @@
+using System.Collections.Generic;
+using System.Linq;
+using GalaSoft.MvvmLight.Messaging;
+using WebInstaller.Messages;
+using WebInstaller.Model;
+using WebInstaller.ViewModel;
+using Xunit;
+
+namespace WebInstaller.Tests
+{
+    public class SelectionViewModelTests
+    {
+        readonly List<object> _sent = new List<object>();
+
+        public SelectionViewModelTests()
+        {
+            Messenger.Reset();
+            Messenger.Default.Register<ChangePageMessage>(this, m => _sent.Add(m.Page));
+            // The selections are lazy: they are read as the receivers would, on arrival.
+            Messenger.Default.Register<InstallComponentsMessage>(this, m => _sent.Add(m.Components.ToList()));
+            Messenger.Default.Register<PackageComponentsMessage>(this, m => _sent.Add(m.Components.ToList()));
+            Messenger.Default.Register<PrepareUtilitiesMessage>(this, m => _sent.Add(m.Utilities.ToList()));
+        }
+
+        static DeviceModel Model(string name, string address, params Component[] components)
+        {
+            var model = new DeviceModel(name, address) { Series = new DeviceSeries { Name = name } };
+            foreach (var component in components)
+            {
+                component.DeviceModel = model;
+                component.Version = component.Version ?? "1.0";
+                model.Components.Add(component);
+            }
+            return model;
+        }
+
+        [Fact]
+        public void SelectingAComponent_DisablesItsSameNamedSiblingsAndTheUtilityUnderOtherModels()
+        {
+            var monitor = new Component { Name = "Status Monitor", Type = ComponentType.UTIL };
+            var olderMonitor = new Component { Name = "Status Monitor", Type = ComponentType.UTIL, Version = "0.9" };
+            var printer = new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER };
+            var otherPrinter = new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER };
+            var monitorElsewhere = new Component { Name = "Status Monitor", Type = ComponentType.UTIL };
+            var viewModel = new ComponentSelectionViewModel(null);
+            viewModel.DeviceModels.Add(Model("LP 2040", "127.0.0.9", monitor, olderMonitor, printer, otherPrinter));
+            viewModel.DeviceModels.Add(Model("MF 2554", "127.0.0.10", monitorElsewhere));
+
+            monitor.IsSelected = true;
+            printer.IsSelected = true;
+            Assert.False(olderMonitor.IsEnabled);
+            Assert.False(monitorElsewhere.IsEnabled);
+            Assert.True(otherPrinter.IsEnabled);
+            Assert.True(viewModel.HasSelectedComponents);
+
+            monitor.IsSelected = false;
+            Assert.True(olderMonitor.IsEnabled);
+            Assert.True(monitorElsewhere.IsEnabled);
+        }
+
+        [Fact]
+        public void Prerequisites_AreTickedAndLockedThenReleased_AndInstalledOnesOnlyInPackageMode()
+        {
+            var driver = new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER };
+            var scan = new Component { Name = "Scan Utility", PrerequisiteComponents = new List<string> { "KX DRIVER" } };
+            var viewModel = new ComponentSelectionViewModel(null);
+            viewModel.DeviceModels.Add(Model("LP 2040", "127.0.0.9", driver, scan));
+
+            scan.IsSelected = true;
+            Assert.True(driver.IsSelected && driver.IsPrerequisite);
+            Assert.False(driver.IsEnabled);
+            Assert.False(driver.IsCheckable);
+
+            scan.IsSelected = false;
+            Assert.False(driver.IsSelected || driver.IsPrerequisite);
+            Assert.True(driver.IsEnabled);
+
+            driver.Status = InstallationStatus.INSTALLED;
+            scan.IsSelected = true;
+            Assert.False(driver.IsSelected);
+            viewModel.IsPackageModeEnabled = true;
+            scan.IsSelected = true;
+            Assert.True(driver.IsSelected && driver.IsPrerequisite);
+        }
+
+        [Fact]
+        public void FilterKey_FiltersModelsAndComponentsFromThreeCharacters()
+        {
+            var viewModel = new ComponentSelectionViewModel(null);
+            viewModel.DeviceModels.Add(Model("LP 2040", "127.0.0.9", new Component { Name = "KX DRIVER" }, new Component { Name = "Status Monitor" }));
+            viewModel.DeviceModels.Add(Model("MF 2554", "127.0.0.10", new Component { Name = "TWAIN Driver", Version = "2.5" }));
+
+            viewModel.FilterKey = "lp";
+            Assert.Same(viewModel.DeviceModels, viewModel.FilteredDeviceModels);
+            viewModel.FilterKey = "2040";
+            Assert.Equal(new[] { 2 }, viewModel.FilteredDeviceModels.Select(m => m.Components.Count));
+            viewModel.FilterKey = "driver";
+            Assert.Equal(new[] { "KX DRIVER", "TWAIN Driver" }, viewModel.FilteredDeviceModels.SelectMany(m => m.Components).Select(c => c.Name));
+            Assert.Equal(2, viewModel.DeviceModels[0].Components.Count);
+            viewModel.FilterKey = "";
+            Assert.Same(viewModel.DeviceModels, viewModel.FilteredDeviceModels);
+        }
+
+        [Fact]
+        public void NextAndPackagePage_SendThePageAndTheSelection()
+        {
+            var driver = new Component { Name = "KX DRIVER" };
+            var installed = new Component { Name = "FONTS", Status = InstallationStatus.INSTALLED };
+            var viewModel = new ComponentSelectionViewModel(null);
+            viewModel.DeviceModels.Add(Model("LP 2040", "127.0.0.9", driver, installed, new Component { Name = "Status Monitor" }));
+            driver.IsSelected = true;
+            installed.SetIsSelectedWithoutToggle(true);
+            installed.IsPrerequisite = true;
+
+            viewModel.NextPageCommand.Execute(null);
+            viewModel.IsPackageModeEnabled = true;
+            viewModel.PackagePageCommand.Execute(null);
+
+            Assert.Equal(Page.INSTALLATIONPROGRESS, _sent[0]);
+            Assert.Equal(new[] { driver }, _sent[1]);
+            Assert.Equal(Page.PACKAGINGPROGRESS, _sent[2]);
+            Assert.Equal(new[] { driver, installed }, _sent[3]);
+            Assert.False(installed.IsPrerequisite);
+        }
+
+        [Fact]
+        public void UtilitySelection_FiltersAndSendsTheSelectedUtilities()
+        {
+            var model = new DeviceModel("LP 2040", "127.0.0.9");
+            var smb = new Utility { Name = "Scan to SMB", Version = "1.0" };
+            model.Utilities.Add(smb);
+            model.Utilities.Add(new Utility { Name = "Quick Network Setup", Version = "2.1" });
+            var viewModel = new UtilitySelectionViewModel(null);
+            viewModel.DeviceModels.Add(model);
+
+            viewModel.FilterKey = "smb";
+            Assert.Equal(new[] { "Scan to SMB" }, viewModel.FilteredDeviceModels.Single().Utilities.Select(u => u.Name));
+            viewModel.FilterKey = "zzz";
+            Assert.Empty(viewModel.FilteredDeviceModels);
+            viewModel.FilterKey = "";
+            Assert.Same(viewModel.DeviceModels, viewModel.FilteredDeviceModels);
+
+            smb.IsSelected = true;
+            Assert.True(viewModel.HasSelectedUtilities);
+            viewModel.NextPageCommand.Execute(null);
+            Assert.Equal(Page.UTILITYPREPERATIONPROGRESS, _sent[0]);
+            Assert.Equal(new[] { smb }, _sent[1]);
+        }
+    }
+}
