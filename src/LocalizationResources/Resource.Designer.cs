@@ -57,6 +57,114 @@ namespace WebInstaller.LocalizationResources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Accept.
+        /// </summary>
+        public static string ACCEPT {
+            get {
+                return ResourceManager.GetString("ACCEPT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional IP ranges, e.g. 192.0.2.5-192.0.2.20, separated by commas.
+        /// </summary>
+        public static string ADDITIONAL_IPS {
+            get {
+                return ResourceManager.GetString("ADDITIONAL_IPS", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add a device.
+        /// </summary>
+        public static string ADD_CUSTOM_DEVICE {
+            get {
+                return ResourceManager.GetString("ADD_CUSTOM_DEVICE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add port.
+        /// </summary>
+        public static string ADD_PORT {
+            get {
+                return ResourceManager.GetString("ADD_PORT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WebInstaller.
+        /// </summary>
+        public static string APP_TITLE {
+            get {
+                return ResourceManager.GetString("APP_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Back.
+        /// </summary>
+        public static string BACK {
+            get {
+                return ResourceManager.GetString("BACK", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cancel.
+        /// </summary>
+        public static string CANCEL {
+            get {
+                return ResourceManager.GetString("CANCEL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Drivers and software.
+        /// </summary>
+        public static string COMPONENTS {
+            get {
+                return ResourceManager.GetString("COMPONENTS", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select drivers and software.
+        /// </summary>
+        public static string COMPONENTS_TITLE {
+            get {
+                return ResourceManager.GetString("COMPONENTS_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Decline.
+        /// </summary>
+        public static string DECLINE {
+            get {
+                return ResourceManager.GetString("DECLINE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select your devices.
+        /// </summary>
+        public static string DEVICES_TITLE {
+            get {
+                return ResourceManager.GetString("DEVICES_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Search the network.
+        /// </summary>
+        public static string DISCOVER {
+            get {
+                return ResourceManager.GetString("DISCOVER", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Downloading.
         /// </summary>
         public static string DOWNLOADING {
@@ -75,11 +183,47 @@ namespace WebInstaller.LocalizationResources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Filter.
+        /// </summary>
+        public static string FILTER {
+            get {
+                return ResourceManager.GetString("FILTER", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Finish.
+        /// </summary>
+        public static string FINISH {
+            get {
+                return ResourceManager.GetString("FINISH", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Higher version installed.
         /// </summary>
         public static string HIGHER_VERSION_INSTALLED {
             get {
                 return ResourceManager.GetString("HIGHER_VERSION_INSTALLED", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Install.
+        /// </summary>
+        public static string INSTALL {
+            get {
+                return ResourceManager.GetString("INSTALL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Installing.
+        /// </summary>
+        public static string INSTALLATION_TITLE {
+            get {
+                return ResourceManager.GetString("INSTALLATION_TITLE", resourceCulture);
             }
         }
         
@@ -102,11 +246,83 @@ namespace WebInstaller.LocalizationResources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to IP address.
+        /// </summary>
+        public static string IP_ADDRESS {
+            get {
+                return ResourceManager.GetString("IP_ADDRESS", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The drivers and utilities that this program installs are licensed to you under the terms that come with each of them. By accepting, you agree to those terms. If you decline, nothing is installed and the program closes..
+        /// </summary>
+        public static string LICENSE_TEXT {
+            get {
+                return ResourceManager.GetString("LICENSE_TEXT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to License agreement.
+        /// </summary>
+        public static string LICENSE_TITLE {
+            get {
+                return ResourceManager.GetString("LICENSE_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Model.
+        /// </summary>
+        public static string MODEL {
+            get {
+                return ResourceManager.GetString("MODEL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Next.
+        /// </summary>
+        public static string NEXT {
+            get {
+                return ResourceManager.GetString("NEXT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to OK.
+        /// </summary>
+        public static string OK {
+            get {
+                return ResourceManager.GetString("OK", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Package.
+        /// </summary>
+        public static string PACKAGE {
+            get {
+                return ResourceManager.GetString("PACKAGE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Packaged.
         /// </summary>
         public static string PACKAGED {
             get {
                 return ResourceManager.GetString("PACKAGED", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Create a package instead of installing.
+        /// </summary>
+        public static string PACKAGE_MODE {
+            get {
+                return ResourceManager.GetString("PACKAGE_MODE", resourceCulture);
             }
         }
         
@@ -120,11 +336,38 @@ namespace WebInstaller.LocalizationResources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Packaging.
+        /// </summary>
+        public static string PACKAGING_TITLE {
+            get {
+                return ResourceManager.GetString("PACKAGING_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Pending.
         /// </summary>
         public static string PENDING {
             get {
                 return ResourceManager.GetString("PENDING", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Port.
+        /// </summary>
+        public static string PORT {
+            get {
+                return ResourceManager.GetString("PORT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Preparing utilities.
+        /// </summary>
+        public static string PREPARATION_TITLE {
+            get {
+                return ResourceManager.GetString("PREPARATION_TITLE", resourceCulture);
             }
         }
         
@@ -147,11 +390,47 @@ namespace WebInstaller.LocalizationResources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to SNMP read community.
+        /// </summary>
+        public static string READ_COMMUNITY {
+            get {
+                return ResourceManager.GetString("READ_COMMUNITY", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Required.
         /// </summary>
         public static string REQUIRED {
             get {
                 return ResourceManager.GetString("REQUIRED", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Save.
+        /// </summary>
+        public static string SAVE {
+            get {
+                return ResourceManager.GetString("SAVE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select all.
+        /// </summary>
+        public static string SELECT_ALL {
+            get {
+                return ResourceManager.GetString("SELECT_ALL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Settings.
+        /// </summary>
+        public static string SETTINGS {
+            get {
+                return ResourceManager.GetString("SETTINGS", resourceCulture);
             }
         }
         
@@ -179,6 +458,33 @@ namespace WebInstaller.LocalizationResources {
         public static string UPGRADEABLE {
             get {
                 return ResourceManager.GetString("UPGRADEABLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Use the host name as port name.
+        /// </summary>
+        public static string USE_HOSTNAME_AS_PORT {
+            get {
+                return ResourceManager.GetString("USE_HOSTNAME_AS_PORT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Utilities.
+        /// </summary>
+        public static string UTILITIES {
+            get {
+                return ResourceManager.GetString("UTILITIES", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select utilities.
+        /// </summary>
+        public static string UTILITIES_TITLE {
+            get {
+                return ResourceManager.GetString("UTILITIES_TITLE", resourceCulture);
             }
         }
     }
