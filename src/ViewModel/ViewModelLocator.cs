@@ -27,6 +27,9 @@ namespace WebInstaller.ViewModel
             SimpleIoc.Default.Register<AddCustomDeviceViewModel>(true);
             SimpleIoc.Default.Register<ComponentSelectionViewModel>(true);
             SimpleIoc.Default.Register<UtilitySelectionViewModel>(true);
+            SimpleIoc.Default.Register<InstallationProgressViewModel>(true);
+            SimpleIoc.Default.Register<PackagingProgressViewModel>(true);
+            SimpleIoc.Default.Register<UtilityPreperationProgressViewModel>(true);
         }
 
         public MainViewModel Main => ServiceLocator.Current.GetInstance<MainViewModel>();
@@ -38,5 +41,11 @@ namespace WebInstaller.ViewModel
         public ComponentSelectionViewModel ComponentSelection => ServiceLocator.Current.GetInstance<ComponentSelectionViewModel>();
 
         public UtilitySelectionViewModel UtilitySelection => ServiceLocator.Current.GetInstance<UtilitySelectionViewModel>();
+
+        public InstallationProgressViewModel InstallationProgress => ServiceLocator.Current.GetInstance<InstallationProgressViewModel>();
+
+        public PackagingProgressViewModel PackagingProgress => ServiceLocator.Current.GetInstance<PackagingProgressViewModel>();
+
+        public UtilityPreperationProgressViewModel UtilityPreperationProgress => ServiceLocator.Current.GetInstance<UtilityPreperationProgressViewModel>();
     }
 }
