@@ -167,7 +167,7 @@ namespace Lextm.SharpSnmpLib
                     var rest = id;
                     do
                     {
-                        groups.Push((byte)((rest & 0x7F) | (groups.Count == 0 ? 0 : 0x80)));
+                        groups.Push((byte)((rest & 0x7F) | (groups.Count == 0 ? 0u : 0x80u)));
                         rest >>= 7;
                     } while (rest != 0);
                     body.AddRange(groups);
