@@ -64,7 +64,20 @@ namespace WebInstaller.Model
                 Set(ref _status, value);
                 RaisePropertyChanged(StatusTextPropertyName);
                 RaisePropertyChanged(IsCheckablePropertyName);
+                RaisePropertyChanged(IsInstallationOngoingPropertyName);
                 Messenger.Default.Send(GenericActionMessage.TOGGLEINSTALLATIONSTATUS);
+            }
+        }
+
+        public const string IsInstallationOngoingPropertyName = "IsInstallationOngoing";
+        public bool IsInstallationOngoing
+        {
+            get
+            {
+                // PENDING counts as ongoing, so queued utilities are included.
+                return Status == InstallationStatus.PENDING
+                    || Status == InstallationStatus.DOWNLOADING
+                    || Status == InstallationStatus.INSTALLING;
             }
         }
 

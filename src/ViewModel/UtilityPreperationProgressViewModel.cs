@@ -37,9 +37,7 @@ namespace WebInstaller.ViewModel
         {
             get
             {
-                return Utilities.Any(u => u.Status == InstallationStatus.PENDING
-                    || u.Status == InstallationStatus.DOWNLOADING
-                    || u.Status == InstallationStatus.INSTALLING);
+                return Utilities.Any(u => u.IsInstallationOngoing);
             }
         }
 
