@@ -371,14 +371,13 @@ namespace WebInstaller.ViewModel
             }
             // Works on a copy so later address edits do not alter the entry in the model list.
             CustomDevice = SelectedDeviceModel.Clone() as DeviceModel;
-            CustomDevice.Address = SelectedPortInfo.Name;
-            CustomDevice.OriginalAddress = SelectedPortInfo.Name;
+            CustomDevice.Address = SelectedPortInfo?.Name;
+            CustomDevice.OriginalAddress = SelectedPortInfo?.Name;
             DisplayImage = CustomDevice.Image;
 
             // A device becomes confirmable only once a port has been chosen; otherwise
             // ExecuteSelectPortCommand enables it later.
-            if (CustomDevice.Address != null)
-                IsClickable = true;
+            IsClickable = CustomDevice.Address != null;
 
         }
 
@@ -464,6 +463,11 @@ namespace WebInstaller.ViewModel
                     RetrievePorts.Execute(null);
                     break;
                 case GenericActionMessage.RETRIEVECUSTOMDEVICES:
+                    // The dialog opens again on the same instance: it starts afresh each time.
+                    CustomDevice = new DeviceModel();
+                    IsClickable = false;
+                    DisplayImage = null;
+                    FilterKey = "";
                     RetrieveModels.Execute(null);
                     break;
               

@@ -220,8 +220,8 @@ namespace WebInstaller.ViewModel
                 return;
             }
             device.Type = DeviceType.CUSTOM;
-            device.IsSelected = true;
             Devices.Add(device);
+            device.IsSelected = true;
         }
     }
 }

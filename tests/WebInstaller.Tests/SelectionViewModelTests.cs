@@ -35,6 +35,30 @@ namespace WebInstaller.Tests
         }
 
         [Fact]
+        public void AddCustomDeviceMessage_ListsTheConfiguredDeviceSelectedAndIgnoresAnEmptyOne()
+        {
+            var viewModel = new DeviceSelectionViewModel(null, null);
+            var raised = new List<bool>();
+            viewModel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == DeviceSelectionViewModel.HasSelectedDevicesPropertyName)
+                {
+                    raised.Add(viewModel.HasSelectedDevices);
+                }
+            };
+
+            Messenger.Default.Send(new AddCustomDeviceMessage(new DeviceModel()));
+            Assert.Empty(viewModel.Devices);
+
+            var device = new DeviceModel { Name = "LP 2040", Address = "127.0.0.9", OriginalAddress = "127.0.0.9" };
+            Messenger.Default.Send(new AddCustomDeviceMessage(device));
+            Assert.Same(device, viewModel.Devices.Single());
+            Assert.True(device.IsSelected);
+            Assert.Equal(DeviceType.CUSTOM, device.Type);
+            Assert.True(raised.Last());
+        }
+
+        [Fact]
         public void SelectingAComponent_DisablesItsSameNamedSiblingsAndTheUtilityUnderOtherModels()
         {
             var monitor = new Component { Name = "Status Monitor", Type = ComponentType.UTIL };
