@@ -56,5 +56,24 @@ namespace WebInstaller.ViewModel
             Settings.Default.Save();
             DialogHost.CloseDialogCommand.Execute(null, null);
         }
+
+        RelayCommand _cancelCommand;
+        /// <summary>
+        /// Drops the edits: the settings return to those last saved, as they were when the dialog
+        /// opened.
+        /// </summary>
+        public RelayCommand CancelCommand
+        {
+            get
+            {
+                return _cancelCommand ?? (_cancelCommand = new RelayCommand(ExecuteCancelCommand));
+            }
+        }
+
+        void ExecuteCancelCommand()
+        {
+            Settings.Default.Reload();
+            DialogHost.CloseDialogCommand.Execute(null, null);
+        }
     }
 }
