@@ -263,9 +263,11 @@ namespace WebInstaller.Model
 
         void HandleGenericMessage(GenericActionMessage message)
         {
-            // Any component selection or checkability change can alter IsAllSelected.
+            // Any component or utility selection, or component checkability change, can alter
+            // IsAllSelected.
             if (message == GenericActionMessage.TOGGLECOMPONENTSELECTION
-                || message == GenericActionMessage.TOGGLECOMPONENTCHECKABLE)
+                || message == GenericActionMessage.TOGGLECOMPONENTCHECKABLE
+                || message == GenericActionMessage.TOGGLEUTILITYSELECTION)
             {
                 RaisePropertyChanged(IsAllSelectedPropertyName);
             }

@@ -207,8 +207,10 @@ namespace WebInstaller.ViewModel
                     DeviceModels.Add(d);
                     // Components are cleared because the same model instances are reused between
                     // retrievals; without this a second retrieval would list every component
-                    // twice.
+                    // twice. The utility page's utilities are cleared too, as IsAllSelected and
+                    // SelectAllCommand act on utilities whenever there are any.
                     d.Components.Clear();
+                    d.Utilities.Clear();
                 }
                 // The installed list is refreshed first so that the IsInstalled checks made while
                 // selecting reflect the current machine.

@@ -321,6 +321,16 @@ namespace WebInstaller.ViewModel
                     {
                         CancelRetrieveCommand.Execute(null);
                         Messenger.Default.Send(new ChangePageMessage(Messages.Page.PACKAGINGPROGRESS));
+                        // The packaging page packages components: each selected utility goes as one.
+                        Messenger.Default.Send(new PackageComponentsMessage(SelectedUtilities.Select(u => new Component
+                        {
+                            Id = u.Id,
+                            Name = u.Name,
+                            Version = u.Version,
+                            PackageUrl = u.PackageUrl,
+                            EntryPoint = u.EntryPoint,
+                            DeviceModel = u.DeviceModel
+                        }).ToList()));
                     }));
             }
         }

@@ -56,6 +56,12 @@ namespace WebInstaller.Tests
             Assert.False(installed.IsSelected);
             Assert.False(component.IsSelected);
             Assert.True(model.IsAllSelected);
+
+            var raised = 0;
+            model.PropertyChanged += (s, e) => raised += e.PropertyName == DeviceModel.IsAllSelectedPropertyName ? 1 : 0;
+            utility.IsSelected = false;
+            Assert.Equal(1, raised);
+            Assert.False(model.IsAllSelected);
         }
 
         [Fact]

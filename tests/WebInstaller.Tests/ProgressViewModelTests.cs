@@ -73,15 +73,24 @@ namespace WebInstaller.Tests
         }
 
         [Fact]
-        public async Task Package_ExtractsEachComponentIntoThePackageFolder()
+        public async Task Package_ExtractsEachComponentAndEachUtilityFromTheUtilityPageIntoThePackageFolder()
         {
             var url = ServiceTests.MakePackage(_folder, "driver", 0);
             var viewModel = new PackagingProgressViewModel(new PackageService());
 
-            Messenger.Default.Send(new PackageComponentsMessage(new[] { Component("a", url), Component("b", url) }));
+            Messenger.Default.Send(new PackageComponentsMessage(new[] { Component("a", url) }));
+            await Until(() => !viewModel.IsPackaging);
+            Assert.Equal(PackagingStatus.PACKAGED, viewModel.PackagingItems.Single().Status);
+
+            var model = new DeviceModel("LP 2040", "127.0.0.9");
+            model.Utilities.Add(new Utility { Id = _id + "b", Name = "Scan to SMB", PackageUrl = url, EntryPoint = "setup.exe", IsSelected = true });
+            var utilityPage = new UtilitySelectionViewModel(null);
+            utilityPage.DeviceModels.Add(model);
+            utilityPage.PackagePageCommand.Execute(null);
             await Until(() => !viewModel.IsPackaging);
 
-            Assert.All(viewModel.PackagingItems, i => Assert.Equal(PackagingStatus.PACKAGED, i.Status));
+            Assert.Equal(new[] { "Scan to SMB" }, viewModel.PackagingItems.Select(i => i.Component.Name));
+            Assert.Equal(PackagingStatus.PACKAGED, viewModel.PackagingItems.Single().Status);
             Assert.True(File.Exists(Path.Combine(PackagingProgressViewModel.PackageFolder, _id + "a", "setup.exe")));
             Assert.True(File.Exists(Path.Combine(PackagingProgressViewModel.PackageFolder, _id + "b", "setup.exe")));
         }

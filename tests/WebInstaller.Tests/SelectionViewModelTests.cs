@@ -169,6 +169,9 @@ namespace WebInstaller.Tests
             viewModel.NextPageCommand.Execute(null);
             Assert.Equal(Page.UTILITYPREPERATIONPROGRESS, _sent[0]);
             Assert.Equal(new[] { smb }, _sent[1]);
+            viewModel.PackagePageCommand.Execute(null);
+            Assert.Equal(Page.PACKAGINGPROGRESS, _sent[2]);
+            Assert.Equal(new[] { "Scan to SMB" }, ((List<Component>)_sent[3]).Select(c => c.Name));
         }
     }
 }
