@@ -48,7 +48,9 @@ namespace WebInstaller.Tests
             {
                 UseShellExecute = false
             };
-            start.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = _folder;
+            // Each agent its own folder: snmpd keeps the pass script's last output in a cache
+            // file there, which agents sharing a folder would read from one another.
+            start.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = Directory.CreateDirectory(Path.Combine(_folder, address)).FullName;
             _agents.Add(Process.Start(start));
             var sysDescr = new List<Variable> { new Variable(new ObjectIdentifier(1, 3, 6, 1, 2, 1, 1, 1, 0)) };
             var endpoint = new IPEndPoint(IPAddress.Parse(address), 161);
