@@ -336,14 +336,14 @@ namespace WebInstaller.Model
             }
 
             // Equality uses Name, Series and OriginalAddress only. Address changes do not affect
-            // it.
-            return Name.Equals(other.Name) && other.Series != null && Series.Equals(other.Series) && other.OriginalAddress != null && OriginalAddress.Equals(other.OriginalAddress);
+            // it, nor the hash below.
+            return Name.Equals(other.Name) && other.Series != null && other.Series.Equals(Series) && other.OriginalAddress != null && other.OriginalAddress.Equals(OriginalAddress);
         }
 
         public override int GetHashCode()
         {
             return (Name != null ? Name.GetHashCode() : 0) * 397
-                   ^ (Address != null ? Address.GetHashCode() : 0);
+                   ^ (OriginalAddress != null ? OriginalAddress.GetHashCode() : 0);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using WebInstaller.Messages;
 using WebInstaller.Model;
@@ -119,6 +120,9 @@ namespace WebInstaller.Tests
             Assert.False(model.Equals(new DeviceModel("LP 2040", "127.0.0.9") { Series = new DeviceSeries { Name = "LP_20" } }));
             Assert.False(model.Equals(new DeviceModel("LP 2040", "127.0.0.9")));
             Assert.False(model.Equals(null));
+            Assert.False(new DeviceModel("LP 2040", "127.0.0.9").Equals(model));
+            Assert.False(new DeviceModel { Name = "LP 2040", Series = series }.Equals(model));
+            Assert.Single(new[] { model, moved }.Distinct());
         }
     }
 }
