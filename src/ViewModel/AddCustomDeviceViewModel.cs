@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -144,15 +145,20 @@ namespace WebInstaller.ViewModel
         private async void ExecuteRetrieveModels()
         {
             IsRetrieving = true;
-            // A new collection is assigned without a change notification, so the filtered view
-            // only reflects it once FilteredDeviceModels is raised again.
-            DeviceModels = new ObservableCollection<DeviceModel>();
-            // async void: an exception from the service here is not caught, and IsRetrieving would
-            // then stay true.
-            var devices = await _apiService.GetSupportedDevices();
-            foreach (var device in devices)
+            // Emptied in place, as DevicePorts is, because DeviceModels raises no change
+            // notification: the bound list keeps the same instance.
+            DeviceModels.Clear();
+            try
             {
-                DeviceModels.Add(device);
+                var devices = await _apiService.GetSupportedDevices();
+                foreach (var device in devices)
+                {
+                    DeviceModels.Add(device);
+                }
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(ex, "Error while retrieving the supported devices");
             }
             IsRetrieving = false;
             
@@ -393,7 +399,7 @@ namespace WebInstaller.ViewModel
         // ExecuteAddPort()
         private async void ExecuteAddPort()
         {
-            if (IPAddress != null)
+            if (!string.IsNullOrEmpty(IPAddress))
             {
                 // The IP is used both as port name and address; the port list is reloaded
                 // afterwards so the new port can be picked.
