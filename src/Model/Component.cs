@@ -355,10 +355,10 @@ namespace WebInstaller.Model
             var patternForPrinter = (@OPTIONS_FOR_PRINTER);
             bool isForPrinter = Regex.IsMatch(FullDriverName, patternForPrinter);
 
-            // Parentheses in the model name are escaped so they match literally. "A (B)" becomes
-            // "A \(B\)(\s\(\d+\))?$". There is no start anchor, so any driver name ending in the
+            // The model name is escaped so it matches literally. "A (B)" becomes
+            // "A\ \(B\)(\s\(\d+\))?$". There is no start anchor, so any driver name ending in the
             // model name matches.
-            var patternForModelName = (@DeviceModel.CleanName.Replace("(", "\\(").Replace(")", "\\)") + "(\\s\\(\\d+\\))?$");
+            var patternForModelName = (Regex.Escape(DeviceModel.CleanName) + "(\\s\\(\\d+\\))?$");
             bool isForModelName = Regex.IsMatch(FullDriverName, patternForModelName);
 
             bool isForXpsClassDriver = DeviceModel.CleanName.Contains(XPS_CLASS_DRIVER);
