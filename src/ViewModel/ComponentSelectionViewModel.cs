@@ -610,7 +610,9 @@ namespace WebInstaller.ViewModel
                 {
                     foreach (var component in selectedComponent.DeviceModel.Components)
                     {
-                        if (selectedComponent.PrerequisiteComponents.Contains(component.Name))
+                        // A prerequisite that another selected component still needs stays as it is.
+                        if (selectedComponent.PrerequisiteComponents.Contains(component.Name)
+                            && !selectedComponent.DeviceModel.Components.Any(c => c.IsSelected && c.PrerequisiteComponents.Contains(component.Name)))
                         {
                             if (component.IsInstalled)
                             {

@@ -87,15 +87,18 @@ namespace WebInstaller.Tests
         {
             var driver = new Component { Name = "KX DRIVER", Type = ComponentType.PRINTER };
             var scan = new Component { Name = "Scan Utility", PrerequisiteComponents = new List<string> { "KX DRIVER" } };
+            var monitor = new Component { Name = "Status Monitor", PrerequisiteComponents = new List<string> { "KX DRIVER" } };
             var viewModel = new ComponentSelectionViewModel(null);
-            viewModel.DeviceModels.Add(Model("LP 2040", "127.0.0.9", driver, scan));
+            viewModel.DeviceModels.Add(Model("LP 2040", "127.0.0.9", driver, scan, monitor));
 
             scan.IsSelected = true;
+            monitor.IsSelected = true;
+            scan.IsSelected = false;
             Assert.True(driver.IsSelected && driver.IsPrerequisite);
             Assert.False(driver.IsEnabled);
             Assert.False(driver.IsCheckable);
 
-            scan.IsSelected = false;
+            monitor.IsSelected = false;
             Assert.False(driver.IsSelected || driver.IsPrerequisite);
             Assert.True(driver.IsEnabled);
 
