@@ -192,13 +192,16 @@ namespace WebInstaller.ViewModel
         [HandleProcessCorruptedStateExceptions]
         async void ExecuteRetrieveComponents(ObservableCollection<DeviceModel> models)
         {
+            CancellationTokenSource cancellationTokenSource = null;
             try
             {
                 // Filtering is reset so that the new list is shown unfiltered while it fills.
                 FilterKey = "";
                 // A fresh token source for each retrieval, so a cancel from an earlier run does
-                // not stop this one.
+                // not stop this one. The run keeps its own: a later run replaces the field, and a
+                // cancelled run must not read the later token nor clear the later busy flag.
                 _retrievalCancellationTokenSource = new CancellationTokenSource();
+                cancellationTokenSource = _retrievalCancellationTokenSource;
                 IsRetrieving = true;
                 DeviceModels.Clear();
                 RaisePropertyChanged(HasSelectedComponentsPropertyName);
@@ -214,19 +217,22 @@ namespace WebInstaller.ViewModel
                 }
                 // The installed list is refreshed first so that the IsInstalled checks made while
                 // selecting reflect the current machine.
-                await _componentService.RefreshInstalledList(_retrievalCancellationTokenSource.Token);
+                await _componentService.RefreshInstalledList(cancellationTokenSource.Token);
                 foreach (var model in DeviceModels.ToList())
                 {
                     // ConfigureAwait(false) below means the code after each model's loop may run
                     // off the UI thread, so every change to a bound collection goes through the
                     // dispatcher.
-                    await _componentService.GetComponents(model, _retrievalCancellationTokenSource.Token).ForEachAsync(component =>
+                    await _componentService.GetComponents(model, cancellationTokenSource.Token).ForEachAsync(component =>
                     {
                         // Checking the token stops adding components after a cancel, but the loop
                         // over the remaining models still runs.
-                        if (_retrievalCancellationTokenSource.Token.IsCancellationRequested)
+                        if (cancellationTokenSource.Token.IsCancellationRequested)
                         {
-                            IsRetrieving = false;
+                            if (cancellationTokenSource == _retrievalCancellationTokenSource)
+                            {
+                                IsRetrieving = false;
+                            }
                             return;
                         }
                         Application.Current.Dispatcher.Invoke(() =>
@@ -259,7 +265,10 @@ namespace WebInstaller.ViewModel
             {
                 Serilog.Log.Error(ex, "Error while searching for components");
             }
-            IsRetrieving = false;
+            if (cancellationTokenSource == _retrievalCancellationTokenSource)
+            {
+                IsRetrieving = false;
+            }
         }
 
         void RemoveComponentsWithUnsupportedPrerequisites(DeviceModel model)
@@ -493,7 +502,8 @@ namespace WebInstaller.ViewModel
             switch (message)
             {
                 case GenericActionMessage.STARTRETRIEVECOMPONENTS:
-                    RetrieveComponents.Execute(null);
+                    // Retrieves again for the models listed now; a copy, as retrieval clears them.
+                    RetrieveComponents.Execute(new ObservableCollection<DeviceModel>(DeviceModels));
                     break;
                 case GenericActionMessage.TOGGLECOMPONENTSELECTION:
                     RaisePropertyChanged(HasSelectedComponentsPropertyName);

@@ -220,7 +220,10 @@ namespace WebInstaller.ViewModel
         async void ExecuteRetrieveUtilities(ObservableCollection<DeviceModel> models)
         {
             // Each run gets its own token source, so a cancel only affects the run in progress.
+            // The run keeps its own: a later run replaces the field, and a cancelled run must not
+            // read the later token nor clear the later busy flag.
             _retrievalCancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = _retrievalCancellationTokenSource;
             IsRetrieving = true;
             DeviceModels.Clear();
             RaisePropertyChanged(HasSelectedUtilitiesPropertyName);
@@ -231,17 +234,21 @@ namespace WebInstaller.ViewModel
                 current_model.Utilities = new ObservableCollection<Utility>();
                 DeviceModels.Add(current_model);
             }
-            foreach (DeviceModel current_model in DeviceModels)
+            // A snapshot, since a later run clears DeviceModels while this one may still run.
+            foreach (DeviceModel current_model in DeviceModels.ToList())
             {
                 // Models are queried one after another. The next model's request starts only after
                 // the previous stream has finished.
-                await _utilityService.GetUtilities(current_model, _retrievalCancellationTokenSource.Token).ForEachAsync(utilities =>
+                await _utilityService.GetUtilities(current_model, cancellationTokenSource.Token).ForEachAsync(utilities =>
                 {
                     // After a cancel, every remaining item from the stream is skipped and not
                     // added.
-                    if (_retrievalCancellationTokenSource.Token.IsCancellationRequested)
+                    if (cancellationTokenSource.Token.IsCancellationRequested)
                     {
-                        IsRetrieving = false;
+                        if (cancellationTokenSource == _retrievalCancellationTokenSource)
+                        {
+                            IsRetrieving = false;
+                        }
                         return;
                     }
                     // ConfigureAwait(false) lets the loop continue off the UI thread. The bound
@@ -275,7 +282,10 @@ namespace WebInstaller.ViewModel
                     });
                 }).ConfigureAwait(false);
             }
-            IsRetrieving = false;
+            if (cancellationTokenSource == _retrievalCancellationTokenSource)
+            {
+                IsRetrieving = false;
+            }
         }
 
         RelayCommand _cancelRetrieveCommand;
@@ -405,7 +415,8 @@ namespace WebInstaller.ViewModel
             switch (message)
             {
                 case GenericActionMessage.STARTRETRIEVEUTILITIES:
-                    RetrieveUtilities.Execute(null);
+                    // Retrieves again for the models listed now; a copy, as retrieval clears them.
+                    RetrieveUtilities.Execute(new ObservableCollection<DeviceModel>(DeviceModels));
                     break;
                 case GenericActionMessage.TOGGLEUTILITYSELECTION:
                     // Selection is toggled elsewhere, so this view model learns of it only through

@@ -1,8 +1,12 @@
+using System.Collections.Async;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using WebInstaller.Messages;
 using WebInstaller.Model;
+using WebInstaller.Services;
 using WebInstaller.ViewModel;
 using Xunit;
 
@@ -32,6 +36,43 @@ namespace WebInstaller.Tests
                 model.Components.Add(component);
             }
             return model;
+        }
+
+        /// <summary>
+        /// Serves empty utility sequences that end when the test opens their gate, or at once for a
+        /// cancelled token; it records each request.
+        /// </summary>
+        class GatedUtilityService : IUtilityService
+        {
+            public readonly List<DeviceModel> Models = new List<DeviceModel>();
+            public readonly List<CancellationToken> Tokens = new List<CancellationToken>();
+            public readonly List<TaskCompletionSource<bool>> Gates = new List<TaskCompletionSource<bool>>();
+
+            public IAsyncEnumerable<Utility> GetUtilities(DeviceModel model, CancellationToken ct)
+            {
+                var gate = new TaskCompletionSource<bool>();
+                Models.Add(model);
+                Tokens.Add(ct);
+                Gates.Add(gate);
+                return new AsyncEnumerable<Utility>(async yield =>
+                {
+                    if (!ct.IsCancellationRequested)
+                    {
+                        await gate.Task.ConfigureAwait(false);
+                    }
+                });
+            }
+
+            /// <summary>
+            /// Opens a gate on a thread of its own, off the test's synchronization context, so the
+            /// run waiting at it goes on there, up to its next wait, before this returns.
+            /// </summary>
+            public void Open(int request)
+            {
+                var thread = new Thread(() => Gates[request].SetResult(true));
+                thread.Start();
+                thread.Join();
+            }
         }
 
         [Fact]
@@ -175,6 +216,31 @@ namespace WebInstaller.Tests
             viewModel.PackagePageCommand.Execute(null);
             Assert.Equal(Page.PACKAGINGPROGRESS, _sent[2]);
             Assert.Equal(new[] { "Scan to SMB" }, ((List<Component>)_sent[3]).Select(c => c.Name));
+        }
+
+        [Fact]
+        public void UtilityRetrieval_RestartsOnTheListedModels_AndACancelledRunStaysOutOfTheNext()
+        {
+            var service = new GatedUtilityService();
+            var viewModel = new UtilitySelectionViewModel(service);
+            var first = Model("LP 2040", "127.0.0.9");
+            var second = Model("MF 2554", "127.0.0.10");
+            viewModel.DeviceModels.Add(first);
+            viewModel.DeviceModels.Add(second);
+
+            Messenger.Default.Send(GenericActionMessage.STARTRETRIEVEUTILITIES);
+            Assert.Equal(new[] { first, second }, viewModel.DeviceModels);
+            viewModel.PrevPageCommand.Execute(null);
+            Messenger.Default.Send(new RetrieveUtilitiesMessage(new[] { first, second }));
+            service.Open(0);
+
+            Assert.Equal(new[] { first, first, second }, service.Models);
+            Assert.True(service.Tokens[2].IsCancellationRequested);
+            Assert.True(viewModel.IsRetrieving);
+            service.Open(1);
+            service.Open(3);
+            Assert.False(service.Tokens[3].IsCancellationRequested);
+            Assert.False(viewModel.IsRetrieving);
         }
     }
 }
