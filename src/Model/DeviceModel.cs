@@ -337,7 +337,7 @@ namespace WebInstaller.Model
 
             // Equality uses Name, Series and OriginalAddress only. Address changes do not affect
             // it, nor the hash below.
-            return Name.Equals(other.Name) && other.Series != null && other.Series.Equals(Series) && other.OriginalAddress != null && other.OriginalAddress.Equals(OriginalAddress);
+            return other.Name != null && other.Name.Equals(Name) && other.Series != null && other.Series.Equals(Series) && other.OriginalAddress != null && other.OriginalAddress.Equals(OriginalAddress);
         }
 
         public override int GetHashCode()

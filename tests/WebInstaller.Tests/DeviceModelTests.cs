@@ -122,6 +122,7 @@ namespace WebInstaller.Tests
             Assert.False(model.Equals(null));
             Assert.False(new DeviceModel("LP 2040", "127.0.0.9").Equals(model));
             Assert.False(new DeviceModel { Name = "LP 2040", Series = series }.Equals(model));
+            Assert.False(new DeviceModel().Equals(model));
             Assert.Single(new[] { model, moved }.Distinct());
         }
     }
