@@ -53,7 +53,7 @@ namespace WebInstaller.Model
         /// Set only by SetPackageModeMessage. While on, it overrides install state and
         /// prerequisites in IsCheckable and hides the status text.
         /// </summary>
-        bool _isPackageMode { get; set; }
+        bool _isPackageMode;
 
         public string NameWithLocation
         {
@@ -327,7 +327,7 @@ namespace WebInstaller.Model
             get
             {
                 // With no prerequisites this yields the label followed by a single space.
-                string text = string.Join(", ", (Prerequisites.Select(p => p.Name)));
+                string text = string.Join(", ", Prerequisites.Select(p => p.Name));
                 return LocalizationResources.Resource.PREREQUISITES + " " + text;
             }
         }
@@ -352,19 +352,17 @@ namespace WebInstaller.Model
             const String OPTIONS_FOR_WIA = "(WIA Driver|WIA Driver \\(USB\\)|WIA Driver \\(Network\\))(\\s#\\d+)?$";
             const String XPS_CLASS_DRIVER = "XPS Class Driver";
 
-            var patternForPrinter = (@OPTIONS_FOR_PRINTER);
-            bool isForPrinter = Regex.IsMatch(FullDriverName, patternForPrinter);
+            bool isForPrinter = Regex.IsMatch(FullDriverName, OPTIONS_FOR_PRINTER);
 
             // The model name is escaped so it matches literally. "A (B)" becomes
             // "A\ \(B\)(\s\(\d+\))?$". There is no start anchor, so any driver name ending in the
             // model name matches.
-            var patternForModelName = (Regex.Escape(DeviceModel.CleanName) + "(\\s\\(\\d+\\))?$");
+            var patternForModelName = Regex.Escape(DeviceModel.CleanName) + "(\\s\\(\\d+\\))?$";
             bool isForModelName = Regex.IsMatch(FullDriverName, patternForModelName);
 
             bool isForXpsClassDriver = DeviceModel.CleanName.Contains(XPS_CLASS_DRIVER);
 
-            var patternForWIA = (@OPTIONS_FOR_WIA);
-            bool isForWIA = Regex.IsMatch(FullDriverName, patternForWIA);
+            bool isForWIA = Regex.IsMatch(FullDriverName, OPTIONS_FOR_WIA);
 
             if (isForPrinter || (isForModelName && !isForWIA) || isForXpsClassDriver)
             {
@@ -372,8 +370,7 @@ namespace WebInstaller.Model
                 return Type;
             }
 
-            var patternForScanner = (@OPTIONS_FOR_SCANNER);
-            if (Regex.IsMatch(FullDriverName, patternForScanner)
+            if (Regex.IsMatch(FullDriverName, OPTIONS_FOR_SCANNER)
                 || isForWIA)
             {
                 Type = ComponentType.SCANNER;
@@ -461,7 +458,7 @@ namespace WebInstaller.Model
         public const string IsEnabledPropertyName = "IsEnabled";
         public const string IsWifiAutoSetupCapablePropertyName = "IsWifiAutoSetupCapable";
         public const string IsCheckablePropertyName = "IsCheckable";
-        public const string isUpgradeablePropertyName = "isUpgradeable";
+        public const string IsUpgradeablePropertyName = "IsUpgradeable";
         public const string IsStatusTextShownPropertyName = "IsStatusTextShown";
         public const string StatusTextPropertyName = "StatusText";
     }
