@@ -129,12 +129,12 @@ namespace WebInstaller.Model
                     return true;
                 }
 
-                IPAddress tmpIpAddress;
-                if (IPAddress.TryParse(Address, out tmpIpAddress))
+                IPAddress ipAddress;
+                if (IPAddress.TryParse(Address, out ipAddress))
                 {
                     // IPv4 and IPv6 literals count as network. IPv6 text is caught here, before
                     // the colon test below.
-                    switch (tmpIpAddress.AddressFamily)
+                    switch (ipAddress.AddressFamily)
                     {
                         case AddressFamily.InterNetwork:
                             return true;
@@ -187,9 +187,9 @@ namespace WebInstaller.Model
                 if (Utilities.Count() == 0)
                 {
 
-                    bool IsDisabledComponentsAll = Components.All(c => !c.IsEnabled);
+                    bool areAllComponentsDisabled = Components.All(c => !c.IsEnabled);
 
-                    return Components.All(c => c.IsSelected || !c.IsCheckable) && Components.Count() > 0 && !IsDisabledComponentsAll;
+                    return Components.All(c => c.IsSelected || !c.IsCheckable) && Components.Count() > 0 && !areAllComponentsDisabled;
                 }
                 else
                 {
@@ -228,7 +228,7 @@ namespace WebInstaller.Model
         {
             // Computed once before the loop, because each assignment changes IsAllSelected through
             // messages. When everything checkable is already selected, all of it is cleared.
-            bool noMatter = !IsAllSelected;
+            bool selectAll = !IsAllSelected;
 
             if (Utilities.Count() == 0)
             {
@@ -238,7 +238,7 @@ namespace WebInstaller.Model
                     {
                         // Only checkable items change, so installed or prerequisite items keep
                         // their state.
-                        component.IsSelected = noMatter;
+                        component.IsSelected = selectAll;
                     }
                 }
             }
@@ -248,7 +248,7 @@ namespace WebInstaller.Model
                 {
                     if (utility.IsCheckable)
                     {
-                        utility.IsSelected = noMatter;
+                        utility.IsSelected = selectAll;
                     }
                 }
             }
