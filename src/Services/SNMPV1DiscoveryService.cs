@@ -49,9 +49,9 @@ namespace WebInstaller.Services
                             
                            using (var udpClient = new UdpClient(address.AddressFamily))
                             {
-                                var client = new IPEndPoint(address, UDPPort);
+                                var endpoint = new IPEndPoint(address, UDPPort);
                                 udpClient.EnableBroadcast = true;
-                                IList<Variable> vList = new List<Variable>
+                                IList<Variable> variables = new List<Variable>
                                 {
                                     new Variable(new ObjectIdentifier(1, 3, 6, 1, 2, 1, 43, 5, 1, 1, 3, 1))
                                 };
@@ -59,9 +59,9 @@ namespace WebInstaller.Services
                                 // This request asks for a standard Printer MIB object under
                                 // 1.3.6.1.2.1.43, so devices that implement that MIB will answer
                                 // the multicast query.
-                                var snmp = new GetRequestMessage(Messenger.NextRequestId, VersionCode.V1, new OctetString(Globals.SNMPSettingsVM.ReadCommunity), vList).ToBytes();
+                                var snmp = new GetRequestMessage(Messenger.NextRequestId, VersionCode.V1, new OctetString(Globals.SNMPSettingsVM.ReadCommunity), variables).ToBytes();
 
-                                await udpClient.SendAsync(snmp, snmp.Length, client);
+                                await udpClient.SendAsync(snmp, snmp.Length, endpoint);
 
                                 // waitAll is true, so replies are read until a DiscoveryTimeout
                                 // gap with no datagram. The socket stays open until then because
