@@ -26,14 +26,12 @@ namespace WebInstaller.ViewModel
         private string _displayImage;
         private string _ipAddress;
 
-        // SelectedPortInfo
         public PortInfo SelectedPortInfo
         {
             get;
             set;
         } = new PortInfo();
 
-        // DevicePorts
         public ObservableCollection<PortInfo> DevicePorts
         {
             get;
@@ -41,7 +39,6 @@ namespace WebInstaller.ViewModel
         } = new ObservableCollection<PortInfo>();
 
 
-        // SelectedDeviceModel
         public DeviceModel SelectedDeviceModel
         {
             get;
@@ -49,14 +46,12 @@ namespace WebInstaller.ViewModel
         } = new DeviceModel();
 
 
-        // DeviceModels
         public ObservableCollection<DeviceModel> DeviceModels
         {
             get;
             set;
         } = new ObservableCollection<DeviceModel>();
 
-        // CustomDevice
         public DeviceModel CustomDevice
         {
             get;
@@ -85,15 +80,12 @@ namespace WebInstaller.ViewModel
             RegisterReceivers();
         }
 
-        // IsRetrieving
         public const string IsRetrievingPropertyName = "IsRetrieving";
 
         private bool _isRetrieving = false;
 
-        // RetrievePorts
         private RelayCommand<ObservableCollection<PortInfo>> _retrievePorts;
 
-        // RetrieveModels
         private RelayCommand _retrieveModels;
 
 
@@ -120,7 +112,6 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // ExecuteRetrievePorts
         public void ExecuteRetrievePorts(ObservableCollection<PortInfo> portinfos)
         {
             // Rebuilt in place rather than replaced because DevicePorts raises no change
@@ -141,7 +132,6 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // ExecuteRetrieveModels()
         private async void ExecuteRetrieveModels()
         {
             IsRetrieving = true;
@@ -164,36 +154,27 @@ namespace WebInstaller.ViewModel
             
         }
 
-        // IsFiltering
         public const string IsFilteringPropertyName = "IsFiltering";
         private bool _isFiltering;
 
-        // FilterKey
         public const string FilterKeyPropertyName = "FilterKey";
         private string _filterKey = "";
-        private string _prevString = "";
+        private string _previousFilterKey = "";
 
-        // FilteredDeviceModels
         public const string FilteredDeviceModelsPropertyName = "FilteredDeviceModels";
         private ObservableCollection<DeviceModel> _filteredDeviceModels = new ObservableCollection<DeviceModel>();
 
-        // HorizontalAlignChecker
         public const string HorizontalAlignCheckerPropertyName = "HorizontalAlignChecker";
         private HorizontalAlignment _horizontalAlignChecker;
 
-        // FilterCommand
         private RelayCommand _filterCommand;
 
-        // DisplayImage
         public const string DisplayImagePropertyName = "DisplayImage";
 
-        // IsClickable
         public const string IsClickablePropertyName = "IsClickable";
 
-        // SelectItemCommand
         private RelayCommand _selectItemCommand;
 
-        // IPAddress
         public const string IPAddressPropertyName = "IPAddress";
 
         public string IPAddress
@@ -208,13 +189,10 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // AddPortCommand
         private RelayCommand _addPortCommand;
 
-        // SelectPortCommand
         private RelayCommand<PortInfo> _selectPortCommand;
 
-        // CloseCommand
         private RelayCommand _closeCommand;
 
         public bool IsFiltering
@@ -229,7 +207,6 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // FilterKey
         public string FilterKey
         {
             get
@@ -244,7 +221,7 @@ namespace WebInstaller.ViewModel
                 
                 // Keys under three characters never filter; clearing IsFiltering and re-raising
                 // the list makes the view fall back to the full DeviceModels set.
-                if (_prevString.ToLower() != _filterKey.ToLower() && _filterKey.Length < 3)
+                if (_previousFilterKey.ToLower() != _filterKey.ToLower() && _filterKey.Length < 3)
                 {
                     if (IsFiltering)
                     {
@@ -290,8 +267,8 @@ namespace WebInstaller.ViewModel
                         .ToList();
                     // Records the key last applied so a change of only letter case is not treated
                     // as a new key by the FilterKey setter.
-                    _prevString = _filterKey;
-                    return (new ObservableCollection<DeviceModel>(filteredItems));
+                    _previousFilterKey = _filterKey;
+                    return new ObservableCollection<DeviceModel>(filteredItems);
                 }
                 return DeviceModels;
             }
@@ -322,7 +299,6 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // ExecuteFilterCommand
         private void ExecuteFilterCommand()
         {
             // Toggles: when called from the command, a second invocation switches filtering off
@@ -368,7 +344,6 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // ExecuteSelectItemCommand
         private void ExecuteSelectItemCommand()
         {
             if (SelectedDeviceModel == null)
@@ -396,7 +371,6 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // ExecuteAddPort()
         private async void ExecuteAddPort()
         {
             if (!string.IsNullOrEmpty(IPAddress))
@@ -422,7 +396,7 @@ namespace WebInstaller.ViewModel
         }
 
 
-        private void ExecuteSelectPortCommand(PortInfo model)
+        private void ExecuteSelectPortCommand(PortInfo portInfo)
         {
             
             // The parameter is ignored; the bound SelectedPortInfo is read instead.
@@ -448,12 +422,11 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        // ExecuteCloseCommand()
         private void ExecuteCloseCommand()
         {
             // The device is sent before the dialog closes, so receivers get it even if they react
             // to the close; an unconfigured empty device is sent when nothing was chosen.
-            Messenger.Default.Send<AddCustomDeviceMessage>(new AddCustomDeviceMessage(CustomDevice));
+            Messenger.Default.Send(new AddCustomDeviceMessage(CustomDevice));
             DialogHost.CloseDialogCommand.Execute(null, null);
         }
 
