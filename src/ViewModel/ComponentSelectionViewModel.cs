@@ -29,7 +29,7 @@ namespace WebInstaller.ViewModel
         public const string FilterKeyPropertyName = "FilterKey";
         private string _filterKey = "";
         public const string FilteredDeviceModelsPropertyName = "FilteredDeviceModels";
-        private string _prevString = "";
+        private string _previousFilterKey = "";
         private ObservableCollection<DeviceModel> _filteredDeviceModels = new ObservableCollection<DeviceModel>();
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace WebInstaller.ViewModel
                 Set(FilterKeyPropertyName, ref _filterKey, value);
                 // Fewer than three characters ends filtering. Three or more runs the filter
                 // command, which toggles filtering back on because IsFiltering was just cleared.
-                if (_prevString.ToLower() != _filterKey.ToLower() && _filterKey.Length < 3)
+                if (_previousFilterKey.ToLower() != _filterKey.ToLower() && _filterKey.Length < 3)
                 {
                     if (IsFiltering)
                     {
@@ -132,7 +132,7 @@ namespace WebInstaller.ViewModel
                     }).ToList();
                     // The key last applied is stored, so the setter can tell when a shorter key
                     // actually changed.
-                    _prevString = _filterKey;
+                    _previousFilterKey = _filterKey;
                     return new ObservableCollection<DeviceModel>(filtered);
                 }
                 // When not filtering, the live collection is returned, not a copy, so selection
@@ -285,7 +285,7 @@ namespace WebInstaller.ViewModel
                             // A component whose driver prerequisite is missing from this model's
                             // list cannot be installed, so it is dropped. Only prerequisites whose
                             // name contains "driver" count; other prerequisites may be absent.
-                            if (prereqComp.ToLower().Contains("driver") && !model.Components.Any(Component => Component.Name == prereqComp))
+                            if (prereqComp.ToLower().Contains("driver") && !model.Components.Any(c => c.Name == prereqComp))
                             {
                                 model.Components.Remove(comp);
                             }
@@ -793,9 +793,9 @@ namespace WebInstaller.ViewModel
         private void SendSetPackageModeMessage()
         {
             Messenger.Default.Send(new SetPackageModeMessage(IsPackageModeEnabled));
-            foreach (var devModels in DeviceModels)
+            foreach (var devModel in DeviceModels)
             {
-                foreach (var component in devModels.Components)
+                foreach (var component in devModel.Components)
                 {
                     if (component.Name == "KX DRIVER" && component.IsSelected)
                     {

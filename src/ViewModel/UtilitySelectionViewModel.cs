@@ -91,7 +91,7 @@ namespace WebInstaller.ViewModel
 
         public const string FilterKeyPropertyName = "FilterKey";
         private string _filterKey = "";
-        private string _prevString = "";
+        private string _previousFilterKey = "";
         public string FilterKey
         {
             get
@@ -105,7 +105,7 @@ namespace WebInstaller.ViewModel
                 // Keys shorter than 3 characters switch the filter off, but only when the key
                 // really changed ignoring case. Views bound to the list are refreshed only if a
                 // filter was active.
-                if (_prevString.ToLower() != _filterKey.ToLower() && _filterKey.Length < 3)
+                if (_previousFilterKey.ToLower() != _filterKey.ToLower() && _filterKey.Length < 3)
                 {
                     if (IsFiltering)
                     {
@@ -148,7 +148,7 @@ namespace WebInstaller.ViewModel
                     // stay, and the model is dropped if none are left. For example, with key "smb"
                     // and a model whose name lacks it, only "Scan to SMB" remains under that
                     // model.
-                    var filteredModels = (new ObservableCollection<DeviceModel>(DeviceModels.Select(item => (DeviceModel)item.Clone()).ToList())).Where(m => { 
+                    var filteredModels = DeviceModels.Select(item => (DeviceModel)item.Clone()).ToList().Where(m => { 
                         if (m.Name.ToLower().Contains(FilterKey.ToLower())){
                             return true;
                         } else
@@ -162,7 +162,7 @@ namespace WebInstaller.ViewModel
                     }).ToList();
                     // Records the key that the last filtered list was built from. The FilterKey
                     // setter compares against it case-insensitively.
-                    _prevString = _filterKey;
+                    _previousFilterKey = _filterKey;
                     return new ObservableCollection<DeviceModel>(filteredModels);
                 } else
                 {
@@ -229,17 +229,17 @@ namespace WebInstaller.ViewModel
             RaisePropertyChanged(HasSelectedUtilitiesPropertyName);
             // Works from a snapshot of the incoming models. Their Utilities lists are reset so a
             // repeated run does not add entries twice.
-            foreach (DeviceModel current_model in models.ToList())
+            foreach (DeviceModel model in models.ToList())
             {
-                current_model.Utilities = new ObservableCollection<Utility>();
-                DeviceModels.Add(current_model);
+                model.Utilities = new ObservableCollection<Utility>();
+                DeviceModels.Add(model);
             }
             // A snapshot, since a later run clears DeviceModels while this one may still run.
-            foreach (DeviceModel current_model in DeviceModels.ToList())
+            foreach (DeviceModel model in DeviceModels.ToList())
             {
                 // Models are queried one after another. The next model's request starts only after
                 // the previous stream has finished.
-                await _utilityService.GetUtilities(current_model, cancellationTokenSource.Token).ForEachAsync(utilities =>
+                await _utilityService.GetUtilities(model, cancellationTokenSource.Token).ForEachAsync(utility =>
                 {
                     // After a cancel, every remaining item from the stream is skipped and not
                     // added.
@@ -260,21 +260,21 @@ namespace WebInstaller.ViewModel
                         // compares the key against the converted version text.
                         if (System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName == "ar")
                         {
-                            utilities.Version = ToIndicDigits(utilities.Version);
+                            utility.Version = ToIndicDigits(utility.Version);
                         }
                         // EnglishName is compared so the exclusion works whatever the display
                         // language is.
                         if (IsWindowsServer())
                         {
                             //Quick Network Setup & Scan to SMB are removed from Windows Utilities
-                            if (utilities.EnglishName != "Quick Network Setup" && utilities.EnglishName != "Scan to SMB")
+                            if (utility.EnglishName != "Quick Network Setup" && utility.EnglishName != "Scan to SMB")
                             {
-                                current_model.Utilities.Add(utilities);
+                                model.Utilities.Add(utility);
                             }
                         }
                         else
                         {
-                            current_model.Utilities.Add(utilities);
+                            model.Utilities.Add(utility);
                         }
                         // Raised after each added utility because the new item may already be
                         // selected.
@@ -421,7 +421,7 @@ namespace WebInstaller.ViewModel
                 case GenericActionMessage.TOGGLEUTILITYSELECTION:
                     // Selection is toggled elsewhere, so this view model learns of it only through
                     // this message.
-                    RaisePropertyChanged(UtilitySelectionViewModel.HasSelectedUtilitiesPropertyName);
+                    RaisePropertyChanged(HasSelectedUtilitiesPropertyName);
                     break;
             }
         }
